@@ -6,7 +6,6 @@ using ExcelDna.Integration;
 using Newtonsoft.Json;
 using System.Windows.Forms;
 using System.Web;
-using ExcelDna.Integration.Ribbon;
 using ExcelDna.Registration;
 using SyneDex;
 using ExcelDna.Integration;

@@ -14,6 +14,7 @@ using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using ExcelDna.Integration.CustomUI;
 using ExcelDna.Integration;
+using RestSharp;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
 
