@@ -19,6 +19,8 @@ namespace SyneDex.Tests
 
         public HostFixture()
         {
+            // Mono's settings provider reads the test runner's config, not this assembly's: point the API host at the stand-in server here.
+            Properties.Settings.Default["MiveviaHost"] = "localhost:5443";
             var ready = new ManualResetEventSlim();
             Control control = null;
             var thread = new Thread(() =>
@@ -51,6 +53,17 @@ namespace SyneDex.Tests
             Host.WaitIdle();
             return Host.Show();
         });
+
+        // Logs in as a user of the stand-in server's data file, as the Credentials dialog does.
+        public void LogIn(string user = "analyst", string password = "analyst-pass") => Run(() =>
+        {
+            APICredentials.StoredUserName = user;
+            APICredentials.storedPassword = password;
+            Assert.Equal(System.Net.HttpStatusCode.OK, MiveviaAPIClient.Login(user, password));
+        });
+
+        // A fresh sheet to work on, so tests do not see each other's cells.
+        public void NewSheet() => Run(() => Host.Application.ActiveWorkbook.Worksheets.Add());
 
         public void Dispose() => ui.BeginInvoke((Action)Application.ExitThread);
     }

@@ -60,7 +60,7 @@ namespace SyneDex
 			FactID = factID;
 		}
 
-		internal string CacheKey => Cachekey(FunctionType, Metric, Ticker, Year.ToString(), Period, FactID);
+		internal string CacheKey => Cachekey(FunctionType, Metric, Ticker, Year.ToString(), Period, FactID, StatementType);
 
 		internal static string Cachekey(CBfunctionType functionType, string metric, string ticker, string Year, string Period, int? factid, StatementTypes? table = null) =>
 			string.Format("{0}|{1}|{2}|{3}|{4}{5}{6}",
