@@ -167,7 +167,7 @@ namespace SyneDex
         // An IExcelObservable that gives the task's result once, then completes.
         internal static IExcelObservable ToExcelObservable<T>(this Task<T> task) => new TaskObservable<T>(task);
 
-        private sealed class TaskObservable<T> : IExcelObservable
+        private sealed class TaskObservable<T> : IExcelObservable, IDisposable
         {
             private readonly Task<T> task;
 
@@ -188,7 +188,11 @@ namespace SyneDex
                         observer.OnCompleted();
                     }
                 });
-                return new System.ComponentModel.Component();
+                return this;
+            }
+
+            public void Dispose()
+            {
             }
         }
     }

@@ -192,7 +192,7 @@ namespace SyneDex
 
             TracePane = CustomTaskPaneManager.BuildCustomTaskPane(
                 typeof(TraceMetricControl),
-                "Trace Metric",
+                "Trace Metrics",
                 736,
                 MsoCTPDockPosition.msoCTPDockPositionLeft);
             if (ctp != null && ctp.Visible)
