@@ -2,6 +2,7 @@ using ExcelStandIn;
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Caching;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -62,8 +63,20 @@ namespace SyneDex.Tests
             Assert.Equal(System.Net.HttpStatusCode.OK, MiveviaAPIClient.Login(user, password));
         });
 
-        // A fresh sheet to work on, so tests do not see each other's cells.
-        public void NewSheet() => Run(() => Host.Application.ActiveWorkbook.Worksheets.Add());
+        // A fresh sheet and cache to work on, so tests do not see each other's cells and results.
+        public void NewSheet() => Run(() =>
+        {
+            Host.WaitIdle();
+            var book = Host.Application.ActiveWorkbook;
+            var others = new System.Collections.Generic.List<object>();
+            foreach (var sheet in book.Worksheets)
+                others.Add(sheet);
+            book.Worksheets.Add();
+            foreach (dynamic sheet in others)
+                sheet.Delete();
+            foreach (var key in MemoryCache.Default.Select(kvp => kvp.Key).ToList())
+                MemoryCache.Default.Remove(key);
+        });
 
         public void Dispose() => ui.BeginInvoke((Action)Application.ExitThread);
     }

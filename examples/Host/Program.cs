@@ -30,6 +30,8 @@ static class Program
         foreach (var image in ribbon.LoadImages())
             Console.WriteLine($"Ribbon image {image.Key}: {image.Value.Width}x{image.Value.Height}");
 
+        // As Excel does, an exception in the add-in's windows is reported and the host goes on.
+        Application.ThreadException += (sender, e) => Console.WriteLine("Error: " + e.Exception.Message);
         var ui = new Control();
         _ = ui.Handle;
         new Thread(() =>
