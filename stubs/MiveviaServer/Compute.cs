@@ -189,11 +189,11 @@ public sealed class Compute
     public IResult FaceStatement(string companyIdentifier, string statementType, string periodType, bool allPeriods, bool descending, bool pointInTime)
     {
         var c = store.Company(companyIdentifier);
-        if (c == null) return Results.Text($"Company not found: {companyIdentifier}", statusCode: 404);
+        if (c == null) return Results.Json(new { message = $"Company not found: {companyIdentifier}" }, statusCode: 404);
         var s = store.Statement(c, statementType);
-        if (s == null) return Results.Text($"No statement {statementType} for {c.Ticker}", statusCode: 404);
+        if (s == null) return Results.Json(new { message = $"No statement {statementType} for {c.Ticker}" }, statusCode: 404);
         var periods = PeriodsOf(periodType);
-        if (periods == null) return Results.Text($"Unknown periodType {periodType}: annual, quarterly, cumulative or combined", statusCode: 400);
+        if (periods == null) return Results.Json(new { message = $"Unknown periodType {periodType}: annual, quarterly, cumulative or combined" }, statusCode: 400);
         var columns = Columns(s, periods);
         if (!allPeriods) columns = DefaultSpan(columns);
         if (descending) columns.Reverse();
