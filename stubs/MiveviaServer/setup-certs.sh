@@ -4,6 +4,7 @@
 # Creates certs/ca.{crt,key} and certs/localhost.{crt,key} unless present, installs the CA as
 # /usr/local/share/ca-certificates/mivevia-standin-ca.crt and runs update-ca-certificates (which also
 # syncs Mono's store when ca-certificates-mono is installed). Idempotent; run as root (or with sudo at hand).
+# Each CA gets its own name: Mono finds the issuer in its store by name, and an older CA of the same name would be taken.
 set -euo pipefail
 dir="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)/certs"
 mkdir -p "$dir"
@@ -11,7 +12,7 @@ cd "$dir"
 
 if [[ ! -s ca.crt || ! -s ca.key ]]; then
   openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 \
-    -keyout ca.key -out ca.crt -subj "/CN=Mivevia stand-in local CA" \
+    -keyout ca.key -out ca.crt -subj "/CN=Mivevia stand-in local CA $(date +%s%N)" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
   rm -f localhost.crt localhost.key
 fi
