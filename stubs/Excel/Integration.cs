@@ -70,14 +70,8 @@ namespace ExcelDna.Integration
     {
         public enum XlReturn
         {
-            XlReturnSuccess = 0,
-            XlReturnAbort = 1,
-            XlReturnInvXlfn = 2,
-            XlReturnInvCount = 4,
-            XlReturnInvXloper = 8,
-            XlReturnStackOvfl = 16,
-            XlReturnFailed = 32,
-            XlReturnUncalced = 64,
+            XlReturnSuccess,
+            XlReturnFailed,
         }
 
         const int xlCommand = 0x8000, xlSpecial = 0x4000;
