@@ -108,6 +108,14 @@ namespace SyneDex.Tests
         }
 
         [Fact]
+        public void AnUnknownTickersSICGroupWritesTheHeadingsWithNoCompanies()
+        {
+            var sheet = Pane("A1", p => { p.metricsearch.Text = "Revenue"; p.TickerBox.Text = "ZZZZ"; p.expandToSICGroup.Checked = true; });
+            Assert.Contains("A3: \"Ticker\" | bold", sheet);
+            Assert.DoesNotContain("A4", sheet);
+        }
+
+        [Fact]
         public void AMetricSelectedMessageFromThePageWritesItsFormula()
         {
             var sheet = Pane("D2", p => { }, p => Web(p).CoreWebView2.PostWebMessageFromPage(

@@ -41,6 +41,25 @@ namespace SyneDex.Tests
         }
 
         [Fact]
+        public void APriceRecalculatedWhileAnotherSheetIsActiveFormatsOnlyItsOwnCell()
+        {
+            fixture.Enter("B2", "=MiveviaIEXPrice(\"GOOG\",\"2024-01-02\")");
+            var other = fixture.Run(() =>
+            {
+                var sheet = (Microsoft.Office.Interop.Excel.Worksheet)fixture.Host.Application.ActiveSheet;
+                fixture.Host.Application.ActiveWorkbook.Worksheets.Add();
+                fixture.Ribbon.Click("refreshAll");
+                fixture.Host.WaitIdle();
+                var shown = fixture.Host.Show();
+                sheet.Activate();
+                return shown;
+            });
+            Assert.Equal("", other);
+            // the recalculation wrote its own cell's format again (in the lower case it read it in)
+            Assert.Contains("B2: =MiveviaIEXPrice(\"GOOG\",\"2024-01-02\") -> 139.56 | format=[$$-409]#,##0.00_);[red]([$$-409]#,##0.00)", fixture.Enter());
+        }
+
+        [Fact]
         public void CellsEnteredTogetherGoInOneBatch()
         {
             var before = LogDisplay.Lines.Count;

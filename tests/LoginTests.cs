@@ -20,6 +20,9 @@ namespace SyneDex.Tests
             var client = MiveviaAPIClient.GetLoggedInClient(false);
             Assert.NotNull(client);
             Assert.False(client.IsPremiumUserExcludingFreeTrials);
+            // the user settings file keeps the password encrypted, not as typed
+            Assert.Equal("viewer-pass", APICredentials.storedPassword);
+            Assert.DoesNotContain("viewer-pass", Properties.Settings.Default.StoredPassword);
             fixture.LogIn();
         }
 
@@ -40,6 +43,11 @@ namespace SyneDex.Tests
             APICredentials.StoredUserName = "";
             APICredentials.storedPassword = "";
             Assert.Null(MiveviaAPIClient.GetLoggedInClient(false));
+            // the controls that show the site's pages do nothing until the user logs in
+            fixture.NewSheet();
+            fixture.Enter("A1", "=MiveviaData(\"revenue\",\"GOOG\",2024,\"Y\")");
+            foreach (var id in new[] { "OpenFootnotePage", "ShowTemplateMenu", "TraceDatapoint", "SECfiling" })
+                Assert.Equal(id + " done", fixture.Run(() => { fixture.Host.Select("A1"); return fixture.Ribbon.Click(id); }));
             fixture.LogIn();
         }
     }

@@ -112,34 +112,51 @@ namespace SyneDex.Tests
                 Assert.Contains(cell, sheet);
         }
 
+        private static PRMergeRow Row(string label, int[] previous, string tag, int q4) => new PRMergeRow
+        {
+            table_id = 7001, row_label = label, inserted_row = previous.Length == 0, pp_fact_ids = previous, newFilingFacts = new[]
+            {
+                new PRMergeFact { fact_id = q4, extract_tag = tag, fiscal_period = "Q4", fiscal_year = 2024, column_label_short = "3 mo." },
+                new PRMergeFact { fact_id = q4 + 1, extract_tag = tag, fiscal_period = "FY", fiscal_year = 2024, column_label_short = "12 mo." },
+            }
+        };
+
+        private static void InsertNextPeriodColumns(Worksheet ws, PRMerge merge, params int[] factIDs) =>
+            PressReleaseFunctions.InsertNextPeriodColumns(factIDs.Select((id, i) =>
+                new QueueItem(CBfunctionType.NonXBRLFactID, null, null, 0, null, id) { cell = ws.Range["B" + (4 + i)] }).ToList(), merge);
+
         [Fact]
         public void NextPeriodColumnsGoToTheLeftWhenTheAnswerSaysSo()
         {
             fixture.Enter("A4", "Revenues", "A5", "Net income", "B2", "Q3 2024", "B3", "3 mo.",
                 "B4", "=MiveviaNonXBRLFactID(5011, \"Revenu_USD\")", "B5", "=MiveviaNonXBRLFactID(5051, \"NetIncom_USD\")");
-            PRMergeRow Row(string label, int[] previous, string tag, int q4) => new PRMergeRow
-            {
-                table_id = 7001, row_label = label, inserted_row = previous.Length == 0, pp_fact_ids = previous, newFilingFacts = new[]
-                {
-                    new PRMergeFact { fact_id = q4, extract_tag = tag, fiscal_period = "Q4", fiscal_year = 2024, column_label_short = "3 mo." },
-                    new PRMergeFact { fact_id = q4 + 1, extract_tag = tag, fiscal_period = "FY", fiscal_year = 2024, column_label_short = "12 mo." },
-                }
-            };
             var merge = new PRMerge
             {
                 options = new PRMergeOptions { insert_left = true },
                 rows = new List<PRMergeRow> { Row("Revenues", new[] { 5011 }, "Revenu_USD", 5013), Row("Google Cloud revenues", new int[0], "GooglClouRevenu_USD", 5033), Row("Net income", new[] { 5051 }, "NetIncom_USD", 5053) },
             };
-            fixture.Run(() =>
-            {
-                Worksheet ws = fixture.Host.Application.ActiveSheet;
-                PressReleaseFunctions.InsertNextPeriodColumns(new[] { 5011, 5051 }.Select((id, i) =>
-                    new QueueItem(CBfunctionType.NonXBRLFactID, null, null, 0, null, id) { cell = ws.Range["B" + (4 + i)] }).ToList(), merge);
-            });
+            fixture.Run(() => InsertNextPeriodColumns((Worksheet)fixture.Host.Application.ActiveSheet, merge, 5011, 5051));
             var sheet = fixture.Enter();
             foreach (var cell in new[] { "B2: \"Q4 2024\"", "C2: \"FY 2024\"", "D2: \"Q3 2024\"", "B3: \"3 mo.\"", "C3: \"12 mo.\"",
                 "B4: =MiveviaNonXBRLFactID(5013, \"Revenu_USD\") -> 96469000000", "C4: =MiveviaNonXBRLFactID(5014", "D4: =MiveviaNonXBRLFactID(5011",
                 "A5: \"Google Cloud revenues\"", "B5: =MiveviaNonXBRLFactID(5033", "A6: \"Net income\"", "C6: =MiveviaNonXBRLFactID(5054, \"NetIncom_USD\") -> 100118000000" })
+                Assert.Contains(cell, sheet);
+        }
+
+        [Theory]
+        [InlineData(true, "B")]
+        [InlineData(false, "C")]
+        public void NextPeriodPassesARowThatNoSelectedCellHolds(bool insertLeft, string column)
+        {
+            fixture.Enter("A4", "Revenues", "B4", "=MiveviaNonXBRLFactID(5011, \"Revenu_USD\")");
+            var merge = new PRMerge
+            {
+                options = new PRMergeOptions { insert_left = insertLeft },
+                rows = new List<PRMergeRow> { Row("Revenues", new[] { 5011 }, "Revenu_USD", 5013), Row("Net income", new[] { 5051 }, "NetIncom_USD", 5053), Row("Google Cloud revenues", new int[0], "GooglClouRevenu_USD", 5033) },
+            };
+            fixture.Run(() => InsertNextPeriodColumns((Worksheet)fixture.Host.Application.ActiveSheet, merge, 5011));
+            var sheet = fixture.Enter();
+            foreach (var cell in new[] { column + "4: =MiveviaNonXBRLFactID(5013", "A5: \"Google Cloud revenues\"", column + "5: =MiveviaNonXBRLFactID(5033" })
                 Assert.Contains(cell, sheet);
         }
 
@@ -170,6 +187,15 @@ namespace SyneDex.Tests
             inserter.SetNumberScale(1000000);
             fixture.Run(() => { fixture.Host.Select("C3"); inserter.InsertStandardizedMetricFormula("revenue", "GOOG", false, "Y", 2024); });
             Assert.Contains("C3: " + Revenue2024 + "/1000000 -> 350018", fixture.Enter());
+        }
+
+        [Fact]
+        public void WriteNumberOrStringKeepsEveryDigitOfAScaledNumber()
+        {
+            var inserter = new FormulaInserter(() => true);
+            inserter.SetNumberScale(1000);
+            fixture.Run(() => { fixture.Host.Select("C3"); inserter.WriteNumberOrString("350018123456"); });
+            Assert.Contains("C3: 350018123.456", fixture.Enter());
         }
 
         [Theory]

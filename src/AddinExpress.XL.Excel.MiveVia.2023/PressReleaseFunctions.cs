@@ -53,7 +53,7 @@ namespace SyneDex
                                     lastmajorinsertedcell = row.cell;
                                 } 
                             }
-                            else
+                            else if (row.cell != null)
                             {
                                 lastmajorinsertedcell = row.cell;
                             }
@@ -94,7 +94,8 @@ namespace SyneDex
                                         if (row.cell != null)
                                             row.cell.Offset[0, -i].Formula = "=MiveviaNonXBRLFactID(" + Conversions.ToInteger(fact.fact_id) + ", \"" + Conversions.ToString(fact.extract_tag) + "\")";
                                     }
-                                    row.cell.Offset[0, -i].ColumnWidth = row.cell.ColumnWidth;
+                                    if (row.cell != null)
+                                        row.cell.Offset[0, -i].ColumnWidth = row.cell.ColumnWidth;
                                 }
                                 startingfact++;
                             }
@@ -120,7 +121,8 @@ namespace SyneDex
                                         if (row.cell != null)
                                             row.cell.Offset[0, i].Formula = "=MiveviaNonXBRLFactID(" + Conversions.ToInteger(fact.fact_id) + ", \"" + Conversions.ToString(fact.extract_tag) + "\")";
                                     }
-                                    row.cell.Offset[0, i].ColumnWidth = row.cell.ColumnWidth;
+                                    if (row.cell != null)
+                                        row.cell.Offset[0, i].ColumnWidth = row.cell.ColumnWidth;
                                 }
                             }
                             // update label only if blank left

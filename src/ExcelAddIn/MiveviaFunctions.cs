@@ -89,7 +89,9 @@ namespace SyneDex
 					string url = $"https://{client.Host}/api/availablemetrics";
 
 					var pointsResponse = client.CBOpenRead(url);
-					var pointsContent = new System.IO.StreamReader(pointsResponse).ReadToEnd();
+					string pointsContent;
+					using (var reader = new System.IO.StreamReader(pointsResponse))
+						pointsContent = reader.ReadToEnd();
 					MetricGroups groups = JsonConvert.DeserializeObject<MetricGroups>(pointsContent);
 					Dictionary<string, string> availableDataPoints = groups.AllPoints.GroupBy(p => p.Name).ToDictionary(p => p.Key, p => p.First().Metric);
 					_availableDataPoints = availableDataPoints;

@@ -1164,6 +1164,7 @@ namespace SyneDex
 				ticker = ProcessTicker(ticker);
 				if (Strings.Len(ticker) == 0)
 					return;
+				tickers = new string[] { ticker };
 				if (expandToSICGroup.Checked)
                 {
 					tickers = GetSICGroupCompanies(ticker).Select(cc => cc.Ticker).ToArray();
@@ -1413,7 +1414,7 @@ namespace SyneDex
 				var request = new RestSharp.RestRequest("api/companies").AddJsonBody(new { tickers = new[] { ticker } });
 				var response = MiveviaAPIClient.RestSharpClient.Post<IEnumerable<APIXBRLCompany>>(request);
 				IEnumerable<APIXBRLCompany> companies;
-				if (response.IsSuccessful)
+				if (response.IsSuccessful && response.Data.Any())
 				{
 					var company = response.Data.First();
 					request = new RestSharp.RestRequest("api/companies").AddParameter("SICCodes", company.SICCode);
@@ -1424,12 +1425,12 @@ namespace SyneDex
 					}
 					else
 					{
-						companies = null;
+						companies = new APIXBRLCompany[0];
 					}
 				}
 				else
 				{
-					companies = null;
+					companies = new APIXBRLCompany[0];
 				}
 
 				return companies;
@@ -1506,8 +1507,8 @@ namespace SyneDex
 				{
 					var loggedInClient = MiveviaAPIClient.GetLoggedInClient(false);
 					var url = $"https://{loggedInClient.Host}/cid/autocomplete?text=" + System.Web.HttpUtility.UrlEncode(chrs);
-					var resp = new StreamReader(loggedInClient.CBOpenRead(url));
-					return Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(resp.ReadToEnd());
+					using (var resp = new StreamReader(loggedInClient.CBOpenRead(url)))
+						return Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(resp.ReadToEnd());
 				}
 				catch (Exception)
 				{
@@ -1591,6 +1592,7 @@ namespace SyneDex
 			{
 				facesearch_active = true;
 				XBRLtagBox_active = false;
+				XBRLTextTagBox_active = false;
 				metricsearch.ReadOnly = false;
 				XBRLTagBox.ReadOnly = true;
 				XBRLTextTagBox.ReadOnly = true;
@@ -1600,6 +1602,7 @@ namespace SyneDex
 			{
 				XBRLtagBox_active = true;
 				facesearch_active = false;
+				XBRLTextTagBox_active = false;
 				metricsearch.ReadOnly = true;
 				XBRLTagBox.ReadOnly = false;
 				XBRLTextTagBox.ReadOnly = true;

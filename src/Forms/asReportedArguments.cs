@@ -30,7 +30,10 @@ namespace SyneDex
 
         private void AsReportedArgumentsForm_Activated(object sender, System.EventArgs e)
         {
+            var selected = myPeerGroups.SelectedItem;
             myPeerGroups.DataSource = PeerGroup.GetMyPeerGroups();
+            if (selected != null && myPeerGroups.Items.Contains(selected))
+                myPeerGroups.SelectedItem = selected;
         }
 
         private void submit_Click(object sender, System.EventArgs e)

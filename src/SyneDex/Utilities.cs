@@ -180,8 +180,8 @@ namespace SyneDex
             {
                 task.ContinueWith(t =>
                 {
-                    if (t.IsFaulted)
-                        observer.OnError(t.Exception.InnerException);
+                    if (t.IsFaulted || t.IsCanceled)
+                        observer.OnError(t.Exception?.InnerException ?? new TaskCanceledException(t));
                     else
                     {
                         observer.OnNext(t.Result);

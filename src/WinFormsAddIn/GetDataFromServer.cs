@@ -65,7 +65,7 @@ namespace SyneDex
                 }
 
 
-                if (itemsOfSameType.Count > Math.Min(MaxBatchSize, item.BatchSize))
+                if (itemsOfSameType.Count >= Math.Min(MaxBatchSize, item.BatchSize))
                 {
                     ProcessQueueGroup(functionType, itemsOfSameType);
                     itemsByFunctionType.Remove(functionType);
@@ -82,7 +82,10 @@ namespace SyneDex
                 LogDisplay.RecordLine("Queue is empty");
             }
             modifyConsumerRunning.WaitOne();
-            consumerRunning = false;
+            // a request queued after the take timed out found consumerRunning still true: start its consumer here
+            consumerRunning = queue.Count > 0;
+            if (consumerRunning)
+                Task.Factory.StartNew(ConsumeQueue);
             modifyConsumerRunning.ReleaseMutex();
 
             // Do this outside of the lock. Since consumerRunning false compel new consumer
@@ -246,8 +249,9 @@ namespace SyneDex
             var app = ExcelDnaUtil.Application as Microsoft.Office.Interop.Excel.Application;
             var sheetName = XlCall.Excel(XlCall.xlSheetNm, reference) as string;
             int idx = sheetName.LastIndexOf(']');
+            var bookName = sheetName.Substring(1, idx - 1);
             sheetName = sheetName.Substring(idx + 1);
-            var workSheet = app.Sheets[sheetName] as Microsoft.Office.Interop.Excel.Worksheet;
+            var workSheet = app.Workbooks[bookName].Sheets[sheetName] as Microsoft.Office.Interop.Excel.Worksheet;
             return app.Range[workSheet.Cells[reference.RowFirst + 1, reference.ColumnFirst + 1], workSheet.Cells[reference.RowLast + 1, reference.ColumnLast + 1]] as Microsoft.Office.Interop.Excel.Range;
         }
     }

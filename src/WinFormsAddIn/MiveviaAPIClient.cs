@@ -8,6 +8,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace SyneDex
@@ -138,12 +139,24 @@ namespace SyneDex
             }
         }
 
+        // Kept in the user settings file encrypted for this user (DPAPI), not in plain text.
         public static string storedPassword
         {
-            get => Properties.Settings.Default.StoredPassword;
+            get
+            {
+                var stored = Properties.Settings.Default.StoredPassword;
+                try
+                {
+                    return string.IsNullOrEmpty(stored) ? stored : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser));
+                }
+                catch (Exception ex) when (ex is FormatException || ex is CryptographicException)
+                {
+                    return stored;   // saved in plain text by an earlier version; encrypted when next saved
+                }
+            }
             set
             {
-                Properties.Settings.Default.StoredPassword = value;
+                Properties.Settings.Default.StoredPassword = string.IsNullOrEmpty(value) ? value : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
                 Properties.Settings.Default.Save();
             }
         }

@@ -56,6 +56,7 @@ namespace SyneDex
 
         public void ShowTemplateMenu(IRibbonControl ctl)
         {
+            if (MiveviaAPIClient.GetLoggedInClient(false) == null) return;
             var rtf = new Templates {StartPosition = FormStartPosition.CenterScreen};
             rtf.ShowDialog();
         }
@@ -113,6 +114,7 @@ namespace SyneDex
         public void OpenFootnotePage(IRibbonControl ctl)
         {
             var client = MiveviaAPIClient.GetLoggedInClient(false);
+            if (client == null) return;
             var rtfUrl = new Uri("https://" + client.Host +
                                  "/query/footnotes");
             var rtf = new CBWebView(rtfUrl);
@@ -273,6 +275,7 @@ namespace SyneDex
 
         public void TraceDatapoint(object ctl)
         {
+            if (MiveviaAPIClient.GetLoggedInClient(false) == null) return;
             string item = null;
             string periodstr = null;
             string year = null;
@@ -397,7 +400,7 @@ namespace SyneDex
 
             var Tracedata = "";
 
-            if (!parsed)
+            if (!parsed || MiveviaAPIClient.GetLoggedInClient(false) == null)
             {
                 return;
             }
@@ -484,8 +487,9 @@ namespace SyneDex
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogDisplay.RecordLine("ERROR RefreshCell: " + e.Message);
             }
         }
 
@@ -556,6 +560,7 @@ namespace SyneDex
                 using (new ScreenUpdatingOff())
                 {
                     var num = 0;
+                    var constantsFound = new HashSet<string>();
                     while (true)
                     {
                         object value;
@@ -564,6 +569,13 @@ namespace SyneDex
                             XlCall.XlReturn.XlReturnSuccess || !(bool) value)
                         {
                             break;
+                        }
+
+                        // a constant holding the word matches too: pass it, and stop once the search comes back to one
+                        if (!(bool) App.ActiveCell.HasFormula)
+                        {
+                            if (!constantsFound.Add(App.ActiveCell.get_Address())) break;
+                            continue;
                         }
 
                         ExcelStatusBar.DisplayMessage(string.Format("Freezing formula {0}", num));

@@ -790,7 +790,7 @@ namespace ExcelStandIn
             }
         }
 
-        /// <summary>FORMULA.FIND: the next formula cell after the active cell (in the selection when it has several cells) whose formula (in_num 1) or value (2) holds the text; selects it.</summary>
+        /// <summary>FORMULA.FIND: the next cell after the active cell (in the selection when it has several cells) whose formula (in_num 1; a constant's formula is its text, as in Excel) or value (2) holds the text; selects it.</summary>
         static bool Find(Microsoft.Office.Interop.Excel.Application app, string text, int inNum, int atNum, int byNum, int dirNum, bool matchCase)
         {
             var sheet = app.ActiveBook.ActiveSheetObj;
@@ -799,13 +799,13 @@ namespace ExcelStandIn
             var cmp = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             bool Match(CellData c)
             {
-                string s = inNum == 2 ? DisplayText(c) : c.Formula;
+                string s = inNum == 2 ? DisplayText(c) : (string)FormulaText(c);
                 if (string.IsNullOrEmpty(s)) return false;
                 return atNum == 1 ? string.Equals(s, text, cmp) : s.IndexOf(text, cmp) >= 0;
             }
             (int, int) Pos(int r, int c) => byNum == 2 ? (c, r) : (r, c);
             var found = sheet.Store.Values
-                .Where(c => (inNum == 2 ? c.Value != null : c.Formula != null) && (!inSelection || sel.Contains(c.Row, c.Col)) && Match(c))
+                .Where(c => (c.Value != null || c.Formula != null) && (!inSelection || sel.Contains(c.Row, c.Col)) && Match(c))
                 .OrderBy(c => Pos(c.Row, c.Col)).ToList();
             if (found.Count == 0) return false;
             if (dirNum == 2) found.Reverse();

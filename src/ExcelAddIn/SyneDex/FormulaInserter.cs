@@ -134,7 +134,7 @@ namespace SyneDex
             string numberFormat = Formatting.FormatValueExcel(FormatType.text, uom);
             if (Information.IsNumeric(value) && numberScale > 0)
             {
-                app.ActiveCell.Value = float.Parse(value) / numberScale;
+                app.ActiveCell.Value = double.Parse(value) / numberScale;
             } else
             {
                 app.ActiveCell.Value = value;
@@ -164,7 +164,8 @@ namespace SyneDex
                                 string nextLabel = tagInfo.Label;
                                 string nextPeriod = tagInfo.FiscalPeriod;
                                 int nextYear = tagInfo.FiscalYear;
-                                WriteFormula(nextFormula, null, nextLabel, nextPeriod, nextYear.ToString(), tagInfo.IndentLevel);
+                                if (!WriteFormula(nextFormula, null, nextLabel, nextPeriod, nextYear.ToString(), tagInfo.IndentLevel))
+                                    ((Excel.Application)ExcelDnaUtil.Application).ActiveCell.Offset[1, 0].Activate();   // declined: keep the rows in step
                             }
                         }
                         return;
@@ -192,8 +193,9 @@ namespace SyneDex
                     "getTagFor_ByFactID_nonXBRL_obj" :
                     "getTagFor_ByFactID_obj"
                     );
-                var reader = new System.IO.StreamReader(client.OpenRead(url));
-                string raw = reader.ReadToEnd();
+                string raw;
+                using (var reader = new System.IO.StreamReader(client.OpenRead(url)))
+                    raw = reader.ReadToEnd();
                 if (raw == null) { return; }
                 JObject factOBJ = JsonConvert.DeserializeObject(raw) as JObject;
                 if (factOBJ == null) { return; }
@@ -316,7 +318,8 @@ namespace SyneDex
                     {
                         pck = new OfficeOpenXml.ExcelPackage(stream);
                     }
-                    EPPlusSheetToExcel(pck);
+                    using (pck)
+                        EPPlusSheetToExcel(pck);
                 }
                 catch (Exception e)
                 {
@@ -350,10 +353,12 @@ namespace SyneDex
                 {
                     pck = new OfficeOpenXml.ExcelPackage(stream);
                 }
-                writeresultstosheet(pck);
+                using (pck)
+                    writeresultstosheet(pck);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogDisplay.RecordLine(e.Message + " " + e.StackTrace);
             }
         }
 
@@ -417,8 +422,10 @@ namespace SyneDex
                     oWS.Cells[Row + offsetRow + 2, offsetColumn + 1].Activate();
                 }
             }
-            catch (System.Runtime.InteropServices.COMException)
-            { }
+            catch (System.Runtime.InteropServices.COMException e)
+            {
+                LogDisplay.RecordLine(e.Message + " " + e.StackTrace);
+            }
         }
 
         public static bool MessageBoxOverwritePrompt()

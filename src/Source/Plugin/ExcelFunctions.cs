@@ -464,7 +464,8 @@ namespace SyneDex
                 ExcelReference caller = XlCall.Excel(XlCall.xlfCaller) as ExcelReference;
                 Application xlApp = ExcelDnaUtil.Application as Application;
 
-                Worksheet xlSheet = (Worksheet)xlApp.ActiveSheet;
+                var sheetName = (string)XlCall.Excel(XlCall.xlSheetNm, caller);
+                Worksheet xlSheet = (Worksheet)xlApp.Workbooks[sheetName.Substring(1, sheetName.LastIndexOf(']') - 1)].Sheets[sheetName.Substring(sheetName.LastIndexOf(']') + 1)];
                 var col = caller.ColumnLast + 1;
                 var row = caller.RowLast + 1;
 

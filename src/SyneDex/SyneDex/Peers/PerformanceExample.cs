@@ -20,7 +20,7 @@ namespace SyneDex
         {
             get
             {
-                return string.Format("{0}{1}{2}", Ticker, Metric, Year);
+                return string.Format("{0}|{1}|{2}", Ticker, Metric, Year);
             }
         }
 
@@ -125,8 +125,9 @@ namespace SyneDex
             var xlapp = ExcelDnaUtil.Application as Excel.Application;
             string sheetName = XlCall.Excel(XlCall.xlSheetNm, reference) as string;
             int p = sheetName.LastIndexOf(']');
+            string bookName = sheetName.Substring(1, p - 1);
             sheetName = sheetName.Substring(p + 1);
-            Excel.Worksheet activeSheet = xlapp.Sheets[sheetName] as Excel.Worksheet;
+            Excel.Worksheet activeSheet = xlapp.Workbooks[bookName].Sheets[sheetName] as Excel.Worksheet;
             return xlapp.Range[activeSheet.Cells[reference.RowFirst + 1, reference.ColumnFirst + 1], activeSheet.Cells[reference.RowLast + 1, reference.ColumnLast + 1]] as Excel.Range;
         }
 
