@@ -1508,7 +1508,7 @@ namespace SyneDex
 					var loggedInClient = MiveviaAPIClient.GetLoggedInClient(false);
 					var url = $"https://{loggedInClient.Host}/cid/autocomplete?text=" + System.Web.HttpUtility.UrlEncode(chrs);
 					using (var resp = new StreamReader(loggedInClient.CBOpenRead(url)))
-						return Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(resp.ReadToEnd());
+					return Newtonsoft.Json.JsonConvert.DeserializeObject<string[]>(resp.ReadToEnd());
 				}
 				catch (Exception)
 				{

@@ -465,7 +465,8 @@ namespace SyneDex
                 Application xlApp = ExcelDnaUtil.Application as Application;
 
                 var sheetName = (string)XlCall.Excel(XlCall.xlSheetNm, caller);
-                Worksheet xlSheet = (Worksheet)xlApp.Workbooks[sheetName.Substring(1, sheetName.LastIndexOf(']') - 1)].Sheets[sheetName.Substring(sheetName.LastIndexOf(']') + 1)];
+                int idx = sheetName.LastIndexOf(']');
+                Worksheet xlSheet = (Worksheet)xlApp.Workbooks[sheetName.Substring(1, idx - 1)].Sheets[sheetName.Substring(idx + 1)];
                 var col = caller.ColumnLast + 1;
                 var row = caller.RowLast + 1;
 
