@@ -53,12 +53,12 @@ namespace SyneDex
 			this._metricsearch = new System.Windows.Forms.TextBox();
 			this._metricsearch.Click += new System.EventHandler(this.facesearch_TextChanged);
 			this._metricsearch.TextChanged += new System.EventHandler(this.facesearch_TextChanged);
-			this._metricsearch.KeyUp += new System.Windows.Forms.KeyEventHandler(this.TextBox1_KeyUp);
+			this._metricsearch.KeyUp += new System.Windows.Forms.KeyEventHandler(this.metricsearch_KeyUp);
 			this._metricsearch.PreviewKeyDown += new System.Windows.Forms.PreviewKeyDownEventHandler(this.metricsearch_PreviewKeyDown);
 			this._metricsearch.KeyDown += new System.Windows.Forms.KeyEventHandler(this.metricsearch_KeyDown);
 			this._SearchMetricsGroupBox = new System.Windows.Forms.GroupBox();
 			this._StandardizedLink = new System.Windows.Forms.LinkLabel();
-			this._StandardizedLink.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.LinkLabel1_LinkClicked);
+			this._StandardizedLink.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.StandardizedLink_LinkClicked);
 			this._XBRLTextTagBox = new System.Windows.Forms.TextBox();
 			this._XBRLTextTagBox.KeyUp += new System.Windows.Forms.KeyEventHandler(this.XBRLTextTagBox_KeyUp);
 			this._XBRLTextTagBox.TextChanged += new System.EventHandler(this.XBRLTextTagBox_TextChanged);
@@ -440,7 +440,7 @@ namespace SyneDex
 				{
 					_metricsearch.Click -= facesearch_TextChanged;
 					_metricsearch.TextChanged -= facesearch_TextChanged;
-					_metricsearch.KeyUp -= TextBox1_KeyUp;
+					_metricsearch.KeyUp -= metricsearch_KeyUp;
 					_metricsearch.PreviewKeyDown -= metricsearch_PreviewKeyDown;
 					_metricsearch.KeyDown -= metricsearch_KeyDown;
 				}
@@ -450,7 +450,7 @@ namespace SyneDex
 				{
 					_metricsearch.Click += facesearch_TextChanged;
 					_metricsearch.TextChanged += facesearch_TextChanged;
-					_metricsearch.KeyUp += TextBox1_KeyUp;
+					_metricsearch.KeyUp += metricsearch_KeyUp;
 					_metricsearch.PreviewKeyDown += metricsearch_PreviewKeyDown;
 					_metricsearch.KeyDown += metricsearch_KeyDown;
 				}
@@ -1002,13 +1002,13 @@ namespace SyneDex
 			{
 				if (_StandardizedLink != null)
 				{
-					_StandardizedLink.LinkClicked -= LinkLabel1_LinkClicked;
+					_StandardizedLink.LinkClicked -= StandardizedLink_LinkClicked;
 				}
 
 				_StandardizedLink = value;
 				if (_StandardizedLink != null)
 				{
-					_StandardizedLink.LinkClicked += LinkLabel1_LinkClicked;
+					_StandardizedLink.LinkClicked += StandardizedLink_LinkClicked;
 				}
 			}
 		}
@@ -1705,7 +1705,7 @@ namespace SyneDex
 			/// <summary>
 			/// List of extended possible values, in which the key is a word contained in the value
 			/// </summary>        
-			private readonly Dictionary<string, List<string>> _values2 = new Dictionary<string, List<string>>();
+			private readonly Dictionary<string, List<string>> _valuesByWord = new Dictionary<string, List<string>>();
 
 			/// <summary>
 			/// Stores the value before the KeyUp event is called now.
@@ -1713,7 +1713,7 @@ namespace SyneDex
 			private string _formerValue = string.Empty; // Stores the current value of metricsearch.
 		#endregion
 
-			private void TextBox1_KeyUp(object sender, KeyEventArgs e)
+			private void metricsearch_KeyUp(object sender, KeyEventArgs e)
 			{
 				// Show a ListBox with a list of possible words.
 				UpdateListBox();
@@ -1811,13 +1811,13 @@ namespace SyneDex
 							var value = Strings.LCase(q);
 							if (!new string[] { "of", "the", "if", "or", "and", "when", "so", "in", "net", "gross", "a", "no", "not" }.Contains(value))
 							{
-								if (_values2.ContainsKey(value))
+								if (_valuesByWord.ContainsKey(value))
 								{
-									_values2[value].Add(item.Key);
+									_valuesByWord[value].Add(item.Key);
 								}
 								else
 								{
-									_values2.Add(value, new List<string>() { item.Key });
+									_valuesByWord.Add(value, new List<string>() { item.Key });
 								}
 							}
 						}
@@ -1878,10 +1878,10 @@ namespace SyneDex
 
 						if (allResults.Count < 12)
 						{
-							var secondResults = _values2.Keys.ToList().FindAll(cc => Strings.LCase(Strings.Left(cc, word.Length)) == Strings.LCase(word));
+							var secondResults = _valuesByWord.Keys.ToList().FindAll(cc => Strings.LCase(Strings.Left(cc, word.Length)) == Strings.LCase(word));
 							foreach (var item in secondResults)
 							{
-								allResults.AddRange(_values2[item]);
+								allResults.AddRange(_valuesByWord[item]);
 							}
 						}
 
@@ -2002,7 +2002,7 @@ namespace SyneDex
 				}
 			}
 
-			private void LinkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+			private void StandardizedLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 			{
 				this.StandardizedLink.LinkVisited = true;
 

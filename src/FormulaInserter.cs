@@ -153,12 +153,12 @@ namespace SyneDex
                 {
                     if (fullColumn)
                     {
-                        IRestResponse<System.Collections.Generic.IEnumerable<NonXBRLTagInfo>> getTagInfo2;
+                        IRestResponse<System.Collections.Generic.IEnumerable<NonXBRLTagInfo>> getColumnInfo;
                         var colRequest = new RestRequest("api/columnInfoNonXBRL").AddQueryParameter("factID", factID.ToString());
-                        getTagInfo2 = MiveviaAPIClient.RestSharpClient.Get<System.Collections.Generic.IEnumerable<NonXBRLTagInfo>>(colRequest);
-                        if( getTagInfo2.IsSuccessful )
+                        getColumnInfo = MiveviaAPIClient.RestSharpClient.Get<System.Collections.Generic.IEnumerable<NonXBRLTagInfo>>(colRequest);
+                        if( getColumnInfo.IsSuccessful )
                         {
-                            foreach( NonXBRLTagInfo tagInfo in getTagInfo2.Data )
+                            foreach( NonXBRLTagInfo tagInfo in getColumnInfo.Data )
                             {
                                 string nextFormula = tagInfo.ExcelFormula + ScaleDenominator;
                                 string nextLabel = tagInfo.Label;

@@ -158,7 +158,7 @@ namespace SyneDex
                                                 var cellabove2 = thiscell.Offset[-1];
                                                 if (Strings.Len(cellabove2.Value) == 0)
                                                 {
-                                                    var labeltocopy = ColLabelFor2(startingfact, row.table_id, rows);
+                                                    var labeltocopy = ShortColLabelFor(startingfact, row.table_id, rows);
                                                     if (Strings.Len(labeltocopy) > 0) // move value up, short label below
                                                     {
                                                         cellabove2.Value = thiscell.Value;
@@ -183,7 +183,7 @@ namespace SyneDex
                                                 var cellabove2 = thiscell.Offset[-1];
                                                 if (Strings.Len(cellabove2.Value) == 0)
                                                 {
-                                                    var labeltocopy = ColLabelFor2(i - 1, row.table_id, rows);
+                                                    var labeltocopy = ShortColLabelFor(i - 1, row.table_id, rows);
                                                     if (Strings.Len(labeltocopy) > 0) // move value up, short label below
                                                     {
                                                         cellabove2.Value = thiscell.Value;
@@ -235,7 +235,7 @@ namespace SyneDex
             return "";
         }
 
-        static string ColLabelFor2(int factindex, int table_id, List<PRMergeRow> rows)
+        static string ShortColLabelFor(int factindex, int table_id, List<PRMergeRow> rows)
         {
             foreach (var row in rows)
             {
