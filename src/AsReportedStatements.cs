@@ -14,7 +14,7 @@ namespace SyneDex
         internal static void ImportStatement(string ticker, StatementTypes statementType, string periodType, bool allPeriods,
             bool descendingDates, bool asOriginallyReported, int truncateValues, bool writeFormulas)
         {
-            var balanceSheetRequest = new RestRequest("api/faceStatement")
+            var statementRequest = new RestRequest("api/faceStatement")
                 .AddQueryParameter("companyIdentifier", ticker)
                 .AddQueryParameter("statementType", statementType.ToString())
                 .AddQueryParameter("periodType", periodType)
@@ -22,8 +22,8 @@ namespace SyneDex
                 .AddQueryParameter("descendingDates", descendingDates.ToString())
                 .AddQueryParameter("pointInTime", asOriginallyReported.ToString());
 
-            LogDisplay.RecordLine($"Getting {MiveviaAPIClient.RestSharpClient.BuildUri(balanceSheetRequest)}");
-            var response = MiveviaAPIClient.RestSharpClient.Get<AsReportedStatement>(balanceSheetRequest);
+            LogDisplay.RecordLine($"Getting {MiveviaAPIClient.RestSharpClient.BuildUri(statementRequest)}");
+            var response = MiveviaAPIClient.RestSharpClient.Get<AsReportedStatement>(statementRequest);
 
             if (!response.IsSuccessful)
             {
@@ -46,7 +46,7 @@ namespace SyneDex
                             (allPeriods ? "all" : "default") + (asOriginallyReported ? "-PIT" : "");
 
 
-            var balanceSheet = Utilities.GetSheet(excelApplication, sheetName);
+            var sheet = Utilities.GetSheet(excelApplication, sheetName);
             
             int row, contextIDCol;
             if (writeFormulas)
@@ -60,113 +60,113 @@ namespace SyneDex
                 row = contextIDCol + 1;
             }
 
-            balanceSheet.Cells[1, 1] = $"Exported from Mivevia: {DateTime.Now}{(truncateValues > 1 ? $" - Numbers in {truncateValues}'s" : "")}";
-            balanceSheet.Cells[1, 2] = $"Right click numbers and select Trace This Metric to see source document";
-            balanceSheet.Cells[2, 1] = $"{statement.EntityName} ({ticker})";
-            balanceSheet.Cells[3, 1] = statement.Name;
-            Range defBoxCell = balanceSheet.Cells[3, 2];
-            defBoxCell.Interior.Color = Color.Goldenrod;
-            balanceSheet.Cells[3, 2] = "Highlighted Items Are Revisions";
+            sheet.Cells[1, 1] = $"Exported from Mivevia: {DateTime.Now}{(truncateValues > 1 ? $" - Numbers in {truncateValues}'s" : "")}";
+            sheet.Cells[1, 2] = $"Right click numbers and select Trace This Metric to see source document";
+            sheet.Cells[2, 1] = $"{statement.EntityName} ({ticker})";
+            sheet.Cells[3, 1] = statement.Name;
+            Range legendCell = sheet.Cells[3, 2];
+            legendCell.Interior.Color = Color.Goldenrod;
+            sheet.Cells[3, 2] = "Highlighted Items Are Revisions";
 
-            Range businessName = balanceSheet.Cells[row, 1];
+            Range headerCell = sheet.Cells[row, 1];
             if (writeFormulas)
             {
                 // Write Period Identifiers
-                businessName.Value2 = "Fiscal Year";
-                businessName.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
-                businessName.Font.Size = 8;
-                businessName.Font.Italic = true;
+                headerCell.Value2 = "Fiscal Year";
+                headerCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
+                headerCell.Font.Size = 8;
+                headerCell.Font.Italic = true;
                 row++;
 
-                businessName = balanceSheet.Cells[row, 1];
-                businessName.Value2 = "Fiscal Period";
-                businessName.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
-                businessName.Font.Size = 8;
-                businessName.Font.Italic = true;
+                headerCell = sheet.Cells[row, 1];
+                headerCell.Value2 = "Fiscal Period";
+                headerCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
+                headerCell.Font.Size = 8;
+                headerCell.Font.Italic = true;
             }
             else
             {
                 // Only fiscal period needed for non-formual mode
-                businessName.Value2 = "Fiscal Period";
-                businessName.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
-                businessName.Font.Size = 8;
-                businessName.Font.Italic = true;
+                headerCell.Value2 = "Fiscal Period";
+                headerCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
+                headerCell.Font.Size = 8;
+                headerCell.Font.Italic = true;
             }
 
 
-            businessName = balanceSheet.Cells[row + 1, 1];
-            businessName.Value2 = "Period Start";
-            businessName.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
-            businessName.Font.Size = 8;
-            businessName.Font.Italic = true;
-            businessName = balanceSheet.Cells[row + 2, 1];
-            businessName.Value2 = "Period End";
-            businessName.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
-            businessName.Font.Size = 8;
-            businessName.Font.Italic = true;
+            headerCell = sheet.Cells[row + 1, 1];
+            headerCell.Value2 = "Period Start";
+            headerCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
+            headerCell.Font.Size = 8;
+            headerCell.Font.Italic = true;
+            headerCell = sheet.Cells[row + 2, 1];
+            headerCell.Value2 = "Period End";
+            headerCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignRight;
+            headerCell.Font.Size = 8;
+            headerCell.Font.Italic = true;
 
             var fiscalPeriodRow = 0;
-            var uncommonJunkRow = 0;
+            var fiscalYearRow = 0;
 
             foreach (var column in statement.Columns)
             {
                 if (writeFormulas)
                 {
-                    uncommonJunkRow = row - 1;
+                    fiscalYearRow = row - 1;
                     fiscalPeriodRow = row;
 
-                    var cell = balanceSheet.Cells[uncommonJunkRow, contextIDCol];
+                    var cell = sheet.Cells[fiscalYearRow, contextIDCol];
                     cell.Value2 = column.FiscalYear;
                     cell.Font.Bold = true;
                     cell.HorizontalAlignment = XlHAlign.xlHAlignCenter;
 
-                    cell = balanceSheet.Cells[fiscalPeriodRow, contextIDCol];
+                    cell = sheet.Cells[fiscalPeriodRow, contextIDCol];
                     cell.Value2 = column.FiscalPeriodPeriod;
                     cell.Font.Bold = true;
                     cell.HorizontalAlignment = XlHAlign.xlHAlignCenter;
                 }
                 else
                 {
-                    var cell = balanceSheet.Cells[row, contextIDCol];
+                    var cell = sheet.Cells[row, contextIDCol];
                     cell.Value2 = column.FiscalPeriod;
                     cell.Font.Bold = true;
                     cell.HorizontalAlignment = XlHAlign.xlHAlignCenter;
                 }
 
 
-                businessName = balanceSheet.Cells[row + 1, contextIDCol];
-                businessName.Value2 = column.PeriodStart;
-                businessName.Font.Bold = true;
-                businessName.HorizontalAlignment = XlHAlign.xlHAlignRight;
+                headerCell = sheet.Cells[row + 1, contextIDCol];
+                headerCell.Value2 = column.PeriodStart;
+                headerCell.Font.Bold = true;
+                headerCell.HorizontalAlignment = XlHAlign.xlHAlignRight;
 
-                businessName = balanceSheet.Cells[row + 2, contextIDCol];
-                businessName.Value2 = column.PeriodEnd;
-                businessName.Font.Bold = true;
-                businessName.HorizontalAlignment = XlHAlign.xlHAlignRight;
+                headerCell = sheet.Cells[row + 2, contextIDCol];
+                headerCell.Value2 = column.PeriodEnd;
+                headerCell.Font.Bold = true;
+                headerCell.HorizontalAlignment = XlHAlign.xlHAlignRight;
 
                 // Write preliminary marker and source document link
-                Range businessDefCell = balanceSheet.Cells[row + 3, contextIDCol];
+                Range linkCell = sheet.Cells[row + 3, contextIDCol];
                 if (column.preliminary)
                 {
                     var preliminaryText = "Preliminary";
                     if (column.secLinks != null && column.secLinks.Count() > 0)
                     {
-                        balanceSheet.Hyperlinks.Add(businessDefCell, column.secLinks.ElementAtOrDefault(0).link);
-                        businessDefCell.Value2 = $"{preliminaryText} {column.secLinks.ElementAt(0).documentType}";
+                        sheet.Hyperlinks.Add(linkCell, column.secLinks.ElementAtOrDefault(0).link);
+                        linkCell.Value2 = $"{preliminaryText} {column.secLinks.ElementAt(0).documentType}";
                     } else
                     {
-                        businessDefCell.Value2 = preliminaryText;
+                        linkCell.Value2 = preliminaryText;
                     }
-                    businessDefCell.Font.Italic = true;
-                    businessDefCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
+                    linkCell.Font.Italic = true;
+                    linkCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                 }
                 else
                 {
                     if (column.secLinks != null && column.secLinks.Count() > 0)
                     {
-                        balanceSheet.Hyperlinks.Add(businessDefCell, column.secLinks.ElementAtOrDefault(0).link);
-                        businessDefCell.Value2 = column.secLinks.ElementAt(0).documentType;
-                        businessDefCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
+                        sheet.Hyperlinks.Add(linkCell, column.secLinks.ElementAtOrDefault(0).link);
+                        linkCell.Value2 = column.secLinks.ElementAt(0).documentType;
+                        linkCell.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
                     }
                 }
                 contextIDCol += 1;
@@ -175,12 +175,12 @@ namespace SyneDex
             // Fact level output
             row += 4;
 
-            balanceSheet.Cells[row, 1].ColumnWidth = 100;
+            sheet.Cells[row, 1].ColumnWidth = 100;
 
             if (!writeFormulas)
             {
                 // Expand second column wide enough for the labels
-                balanceSheet.Cells[row, 2].ColumnWidth = 10; 
+                sheet.Cells[row, 2].ColumnWidth = 10; 
                 excelApplication.ActiveWindow.SplitColumn = 2;       
             } 
             else
@@ -196,13 +196,13 @@ namespace SyneDex
             foreach (var lineItem in statement.LineItems)
             {
                 contextIDCol = 1;
-                balanceSheet.Cells[row, contextIDCol] = lineItem.Label;
+                sheet.Cells[row, contextIDCol] = lineItem.Label;
                 contextIDCol++;
 
                 if (!writeFormulas)
                 {
                     // Only output local name for non-tagging versions
-                    var cell = balanceSheet.Cells[row, contextIDCol];
+                    var cell = sheet.Cells[row, contextIDCol];
                     cell.Value2 = lineItem.LocalName;
                     cell.Font.Size = 8;
                     contextIDCol++;
@@ -210,18 +210,18 @@ namespace SyneDex
 
                 if (lineItem.Abstract)
                 {
-                    balanceSheet.Cells[row, 1].Font.Bold = true;
+                    sheet.Cells[row, 1].Font.Bold = true;
                 }
 
-                balanceSheet.Cells[row, 1].IndentLevel = Math.Min(lineItem.TreeDepth, 15);
+                sheet.Cells[row, 1].IndentLevel = Math.Min(lineItem.TreeDepth, 15);
 
-                if (lineItem.Subtotal) balanceSheet.Cells[row - 1, 1].Font.Underline = XlUnderlineStyle.xlUnderlineStyleSingle;
+                if (lineItem.Subtotal) sheet.Cells[row - 1, 1].Font.Underline = XlUnderlineStyle.xlUnderlineStyleSingle;
 
                 foreach (var (fact, column) in lineItem.Facts.Zip(statement.Columns, (fact, column) => Tuple.Create(fact, column)))
                 {
                     var numberFormat = Formatting.FormatValueExcel(fact.FormatType, fact.UnitOfMeasure);
 
-                    Range cell = balanceSheet.Cells[row, contextIDCol];
+                    Range cell = sheet.Cells[row, contextIDCol];
                     var localName = fact.LocalName;
                     if (writeFormulas && !String.IsNullOrEmpty(localName))
                     {
@@ -230,11 +230,11 @@ namespace SyneDex
                         var dimensionArgument = Microsoft.VisualBasic.Information.IsNothing(dimensionMembers) ? ", \"\"" : $", \"{string.Join(",", dimensionMembers)}\"";
                         string truncateText = (fact.FormatType == FormatType.Number) && truncateValues > 1 ? $"/ {truncateValues}" : "";
                         var formula =
-                            $"=miveviaXBRLTagFiscalPeriod{(asOriginallyReported ? "AsOriginallyReported" : "")}(\"{localName}\", \"{ticker}\", {columnLetter}{uncommonJunkRow}, " +
+                            $"=miveviaXBRLTagFiscalPeriod{(asOriginallyReported ? "AsOriginallyReported" : "")}(\"{localName}\", \"{ticker}\", {columnLetter}{fiscalYearRow}, " +
                             $"{columnLetter}{fiscalPeriodRow}{dimensionArgument}, \"{statementType}\"){truncateText}";
                         if (fact.NegatedLabel)
                             formula =
-                                $"=-miveviaXBRLTagFiscalPeriod{(asOriginallyReported ? "AsOriginallyReported" : "")}(\"{localName}\", \"{ticker}\", {columnLetter}{uncommonJunkRow}, " +
+                                $"=-miveviaXBRLTagFiscalPeriod{(asOriginallyReported ? "AsOriginallyReported" : "")}(\"{localName}\", \"{ticker}\", {columnLetter}{fiscalYearRow}, " +
                                 $"{columnLetter}{fiscalPeriodRow}{dimensionArgument}, \"{statementType}\"){truncateText}";
 
                         cell.Formula = formula;
@@ -259,7 +259,7 @@ namespace SyneDex
                         }
                         else formattedValue = " ";
 
-                        balanceSheet.Cells[row, contextIDCol] = formattedValue;
+                        sheet.Cells[row, contextIDCol] = formattedValue;
                     }
 
                     cell.NumberFormat = numberFormat;
@@ -285,7 +285,7 @@ namespace SyneDex
 
                 if (lineItem.Abstract)
                 {
-                    balanceSheet.Cells[row, 3].Value2 = " ";
+                    sheet.Cells[row, 3].Value2 = " ";
                 }
 
                 row += 1;

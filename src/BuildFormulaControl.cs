@@ -1372,12 +1372,12 @@ namespace SyneDex
 
 				row += 1;
 
-				var nameHeaderCell = (Range)ExcelSheet.Cells[row, col];
-				nameHeaderCell.Value2 = "Ticker";
-				nameHeaderCell.Font.Bold = true;
-				var tickerHeaderCell = (Range)ExcelSheet.Cells[row, col + 1];
-				tickerHeaderCell.Value2 = "Company Name";
+				var tickerHeaderCell = (Range)ExcelSheet.Cells[row, col];
+				tickerHeaderCell.Value2 = "Ticker";
 				tickerHeaderCell.Font.Bold = true;
+				var nameHeaderCell = (Range)ExcelSheet.Cells[row, col + 1];
+				nameHeaderCell.Value2 = "Company Name";
+				nameHeaderCell.Font.Bold = true;
 
 				var yearHeaderCell = (Range)ExcelSheet.Cells[row, col + 2];
 				yearHeaderCell.Value2 = year;
@@ -1529,17 +1529,17 @@ namespace SyneDex
 
 					if (Strings.Len(Strings.LTrim(searchString)) == 2)
 					{
-						string[] theCompanies;
+						string[] suggestions;
 						var mylist = new AutoCompleteStringCollection();
 						if (((object)sender == (object)tickerBox))
 						{
-							theCompanies = GetTickerAutoComplete(Strings.Left(Strings.LTrim(searchString), Strings.Len(Strings.LTrim(searchString))));
-							if (theCompanies == null)
+							suggestions = GetTickerAutoComplete(Strings.Left(Strings.LTrim(searchString), Strings.Len(Strings.LTrim(searchString))));
+							if (suggestions == null)
 							{
 								return;
 							}
 
-							foreach (var companystring in theCompanies)
+							foreach (var companystring in suggestions)
 							{
 								var ticker = Strings.Split(companystring, " ")[0];
 								var companyname = Strings.Mid(companystring, Strings.Len(ticker) + 2);
@@ -1556,8 +1556,8 @@ namespace SyneDex
 						}
 						else if (((object)sender == (object)XBRLtagBox))
 						{
-							theCompanies = GetXBRLTAGAutoComplete(Strings.Left(Strings.LTrim(searchString), 2));
-							mylist.AddRange(theCompanies);
+							suggestions = GetXBRLTAGAutoComplete(Strings.Left(Strings.LTrim(searchString), 2));
+							mylist.AddRange(suggestions);
 						}
 
 						sender.AutoCompleteCustomSource = mylist;

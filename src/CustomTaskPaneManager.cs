@@ -8,7 +8,7 @@ namespace SyneDex
     {
         private static readonly Dictionary<string, CustomTaskPane> CustomTaskPanes = new Dictionary<string, CustomTaskPane>();
 
-        public static CustomTaskPane BuildCustomTaskPane(System.Type type, string title, int width, MsoCTPDockPosition dockPostion)
+        public static CustomTaskPane BuildCustomTaskPane(System.Type type, string title, int width, MsoCTPDockPosition dockPosition)
         {
             var app = (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application;
             if (app.ActiveWorkbook == null)
@@ -37,7 +37,7 @@ namespace SyneDex
             if (!WBnameTitleExists)
             {
                 userControlForWorkBook = CustomTaskPaneFactory.CreateCustomTaskPane(type, title);
-                userControlForWorkBook.DockPosition = dockPostion;
+                userControlForWorkBook.DockPosition = dockPosition;
                 userControlForWorkBook.Width = width;
                 CustomTaskPanes.Add(WBnameTitle, userControlForWorkBook);
             }

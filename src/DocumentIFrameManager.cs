@@ -59,15 +59,15 @@ namespace SyneDex
                 HtmlElement celfound = TraceMetricControl.findClass(cel, "cbfactcell");
                 if (celfound != null)
                 {
-                    string factIDify = celfound.GetAttribute("data-cbfactid");
-                    string extFactIDify = celfound.GetAttribute("data-cbextfactid");
-                    if (factIDify.Length > 0)
+                    string factID = celfound.GetAttribute("data-cbfactid");
+                    string extFactID = celfound.GetAttribute("data-cbextfactid");
+                    if (factID.Length > 0)
                     {
-                        this.formulaInserter.InsertFormulaForFact((int)Conversions.ToInteger(factIDify), false, false);
+                        this.formulaInserter.InsertFormulaForFact((int)Conversions.ToInteger(factID), false, false);
                     }
-                    else if (extFactIDify.Length > 0)
+                    else if (extFactID.Length > 0)
                     {
-                        this.formulaInserter.InsertFormulaForFact((int)Conversions.ToInteger(extFactIDify), true, false);
+                        this.formulaInserter.InsertFormulaForFact((int)Conversions.ToInteger(extFactID), true, false);
                     }
                 }
                 else

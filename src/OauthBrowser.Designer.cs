@@ -84,15 +84,15 @@ namespace SyneDex
             base.WndProc(ref m);
         }
 
-        public void LinkedInToken(ref ExcelDna.Integration.CustomUI.CustomTaskPane linkedInOAuthPane, string host)
+        public void LinkedInToken(ref ExcelDna.Integration.CustomUI.CustomTaskPane oauthPane, string host)
         {
-            customtaskpane = linkedInOAuthPane;
+            customtaskpane = oauthPane;
             var Url = string.Format("https://{0}/linkedin2/startOauthLogin", host);
-            box.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(box_LIDocumentCompleted);
+            box.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(box_TokenDocumentCompleted);
             box.Navigate(Url);
         }
 
-        private void box_LIDocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+        private void box_TokenDocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             string[] parsedContent = Strings.Split(Strings.Trim(box.Document.Body.InnerText), "cbtoken::");
             if (parsedContent.Length > 1)
@@ -104,11 +104,11 @@ namespace SyneDex
             }
         }
 
-        public void GoogleToken(ref ExcelDna.Integration.CustomUI.CustomTaskPane linkedInOAuthPane, string host)
+        public void GoogleToken(ref ExcelDna.Integration.CustomUI.CustomTaskPane oauthPane, string host)
         {
-            customtaskpane = linkedInOAuthPane;
+            customtaskpane = oauthPane;
             var Url = string.Format("https://{0}/google/start", host);
-            box.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(box_LIDocumentCompleted);
+            box.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(box_TokenDocumentCompleted);
             box.Navigate(Url);
         }
 

@@ -107,9 +107,9 @@ namespace SyneDex
                 Thread.Sleep(200);
                 foreach (BatchQueueItem batchItem in readyToProcess)
                 {
-                    const int v = 87;
-                    batchItem.TaskCompletionSource.SetResult(v);
-                    cache.Add(batchItem.CacheKey, v, DateTime.Now.AddYears(1), null);
+                    const int exampleValue = 87;
+                    batchItem.TaskCompletionSource.SetResult(exampleValue);
+                    cache.Add(batchItem.CacheKey, exampleValue, DateTime.Now.AddYears(1), null);
                     ExcelAsyncUtil.QueueAsMacro(() =>
                  {
                      ToRange(batchItem.UDFCell).NumberFormat = "[$$-409]#,##0_);[Red]([$$-409]#,##0)";

@@ -57,8 +57,8 @@ namespace SyneDex
         public void ShowTemplateMenu(IRibbonControl ctl)
         {
             if (MiveviaAPIClient.GetLoggedInClient(false) == null) return;
-            var rtf = new Templates {StartPosition = FormStartPosition.CenterScreen};
-            rtf.ShowDialog();
+            var templates = new Templates {StartPosition = FormStartPosition.CenterScreen};
+            templates.ShowDialog();
         }
 
         public void GoUserGuide(IRibbonControl ctl)
@@ -115,10 +115,10 @@ namespace SyneDex
         {
             var client = MiveviaAPIClient.GetLoggedInClient(false);
             if (client == null) return;
-            var rtfUrl = new Uri("https://" + client.Host +
+            var footnotesUrl = new Uri("https://" + client.Host +
                                  "/query/footnotes");
-            var rtf = new CBWebView(rtfUrl);
-            rtf.Show();
+            var footnotes = new CBWebView(footnotesUrl);
+            footnotes.Show();
             if (App.ActiveWorkbook == null)
             {
                 App.Workbooks.Add();
@@ -161,20 +161,20 @@ namespace SyneDex
                 if (Strings.InStr(Conversions.ToString(cell.Formula), "miveviaNonXBRL", CompareMethod.Text) > 0)
                 {
                     string item = null;
-                    string periodstr = null;
-                    string year = null;
                     string cid = null;
-                    var useFiscalPeriod = false;
-                    string spStandardTag = null;
+                    string year = null;
+                    string period = null;
                     var problem = false;
+                    string spStandardTag = null;
+                    var useFiscalPeriod = false;
                     int? functionArgsFound = null;
                     StatementTypes? requestedStatement = null;
                     var asOriginallyReported = false;
                     var popupsForXbrlIssues = false;
                     if (!Utilities.ParseFormula(
-                        ref item, ref periodstr,
-                        ref year, ref cid,
-                        ref problem, ref useFiscalPeriod, ref spStandardTag,
+                        ref item, ref cid,
+                        ref year, ref period,
+                        ref useFiscalPeriod, ref problem, ref spStandardTag,
                         ref functionArgsFound, ref popupsForXbrlIssues, ref asOriginallyReported, ref requestedStatement,
                         cell))
                     {
@@ -186,7 +186,7 @@ namespace SyneDex
                     {
                         oyear = new short?(Conversions.ToShort(year));
                     }
-                    var qi = new QueueItem(CBfunctionType.NonXBRLFactID, item, periodstr, oyear, cid, functionArgsFound)
+                    var qi = new QueueItem(CBfunctionType.NonXBRLFactID, item, cid, oyear, period, functionArgsFound)
                              {cell = cell};
                     trace_inputs.Add(qi);
                 }
@@ -221,20 +221,20 @@ namespace SyneDex
                 if (Strings.InStr(Conversions.ToString(cell.Formula), "miveviaNonXBRL", CompareMethod.Text) > 0)
                 {
                     string item = null;
-                    string periodstr = null;
-                    string year = null;
                     string cid = null;
-                    var useFiscalPeriod = false;
-                    string spStandardTag = null;
+                    string year = null;
+                    string period = null;
                     var problem = false;
+                    string spStandardTag = null;
+                    var useFiscalPeriod = false;
                     int? functionArgsFound = null;
                     StatementTypes? requestedStatement = null;
                     var asOriginallyReported = false;
                     var popupsForXbrlIssues = false;
                     if (!Utilities.ParseFormula(
-                        ref item, ref periodstr,
-                        ref year, ref cid,
-                        ref problem, ref useFiscalPeriod, ref spStandardTag,
+                        ref item, ref cid,
+                        ref year, ref period,
+                        ref useFiscalPeriod, ref problem, ref spStandardTag,
                         ref functionArgsFound, ref popupsForXbrlIssues, ref asOriginallyReported, ref requestedStatement,
                         cell))
                     {
@@ -247,7 +247,7 @@ namespace SyneDex
                         oyear = new short?(Conversions.ToShort(year));
                     }
 
-                    trace_inputs.Add(new QueueItem(CBfunctionType.NonXBRLFactID, item, periodstr, oyear, cid, functionArgsFound));
+                    trace_inputs.Add(new QueueItem(CBfunctionType.NonXBRLFactID, item, cid, oyear, period, functionArgsFound));
                 }
             }
 
@@ -398,7 +398,7 @@ namespace SyneDex
                 ref requestedStatement,
                 null);
 
-            var Tracedata = "";
+            var linkUrl = "";
 
             if (!parsed || MiveviaAPIClient.GetLoggedInClient(false) == null)
             {
@@ -409,12 +409,12 @@ namespace SyneDex
 
             if (problem & !string.IsNullOrEmpty(spStandardTag))
             {
-                Tracedata = string.Format("https://{0}/benchmark/SECLinkExcelFactID?factid={1}&numeric={2}", host,
+                linkUrl = string.Format("https://{0}/benchmark/SECLinkExcelFactID?factid={1}&numeric={2}", host,
                     spStandardTag, popupsForXbrlIssues);
             }
             else
             {
-                Tracedata = string.Format("https://{0}/benchmark/SECLinkExcel2?metric={1}&cid={2}&year={3}&period={4}&useFiscalPeriod={5}",
+                linkUrl = string.Format("https://{0}/benchmark/SECLinkExcel2?metric={1}&cid={2}&year={3}&period={4}&useFiscalPeriod={5}",
                     host,
                     HttpUtility.UrlEncode(metric), cid, year,
                     HttpUtility.UrlEncode(period), useFiscalPeriod);
@@ -422,20 +422,20 @@ namespace SyneDex
 
             // Get link to SEC Filing document 
 
-            var rtflink =
+            var filingLink =
                 MiveviaAPIClient.GetLoggedInClient(false).GetResultsFromServer(
-                    Tracedata,
+                    linkUrl,
                     "");
 
             Uri link;
-            if (!Uri.TryCreate(rtflink, UriKind.Absolute, out link) ||
+            if (!Uri.TryCreate(filingLink, UriKind.Absolute, out link) ||
                 (link.Scheme != Uri.UriSchemeHttp && link.Scheme != Uri.UriSchemeHttps))
             {
-                LogDisplay.RecordLine("Filing link is not a web address: {0}", rtflink);
+                LogDisplay.RecordLine("Filing link is not a web address: {0}", filingLink);
                 return;
             }
 
-            var url = new ProcessStartInfo(rtflink);
+            var url = new ProcessStartInfo(filingLink);
 
 
             // open the browser:

@@ -11,11 +11,11 @@ namespace SyneDex
             get
             {
                 foreach (var item in StatementTypeSelect.SelectedItems)
-                    yield return statementTypesToDisplaysNames[Conversions.ToString(item)];
+                    yield return displayNamesToStatementTypes[Conversions.ToString(item)];
             }
         }
 
-        private Dictionary<string, StatementTypes> statementTypesToDisplaysNames = new Dictionary<string, StatementTypes>()
+        private Dictionary<string, StatementTypes> displayNamesToStatementTypes = new Dictionary<string, StatementTypes>()
         {
             {"Income Statement", StatementTypes.IncomeStatement },
             {"Balance Sheet", StatementTypes.BalanceSheet },
@@ -67,16 +67,16 @@ namespace SyneDex
                 foreach (StatementTypes type in selectedStatementTypes)
                 {
                     ExcelStatusBar.DisplayMessage(string.Format("MIVEVIA ADD-IN: Getting {1} for {0}", ticker, type));
-                    int multiplyer = 1;
+                    int truncateValues = 1;
                     if (TruncateThousands.Checked)
                     {
-                        multiplyer = 1000;
+                        truncateValues = 1000;
                     }
                     else if (TruncateMillions.Checked)
                     {
-                        multiplyer = 1000000;
+                        truncateValues = 1000000;
                     }
-                    AsReportedStatements.ImportStatement(ticker, type, selectedPeriodType, AllPeriods.Checked, descendingDates.Checked, PITOn.Checked, multiplyer, InsertFormulasOn.Checked);
+                    AsReportedStatements.ImportStatement(ticker, type, selectedPeriodType, AllPeriods.Checked, descendingDates.Checked, PITOn.Checked, truncateValues, InsertFormulasOn.Checked);
                 }
             }
         }
