@@ -1144,7 +1144,7 @@ namespace SyneDex
 					periodNumber = 6;
 					break;
 			}
-			var ticker = Conversions.ToString(this.TickerBox.Text);
+			var ticker = this.TickerBox.Text;
 			var tickers = new string[] { ticker };
 
 			if ((myPeerGroups.SelectedIndex > 0))
@@ -1394,7 +1394,7 @@ namespace SyneDex
 				var tickerArray = new string[count, 1];
 				var valuesArray = new object[count, 2];
 
-				for (int i = 0, loopTo = count - 1; i <= loopTo; i++)
+				for (int i = 0; i < count; i++)
 				{
 					tickerArray[i, 0] = tickers[i];
 					string tickerDataFormula = string.Format("={0}(\"entity_name\", ${1}{2}, {3}${4}, {5}${6})", calcbechAPIendPoint, tickerColumn, row + i, periodColumn, tempRow + 2, periodColumn, tempRow + 1);
@@ -1522,7 +1522,7 @@ namespace SyneDex
 				if (!(e.KeyCode == Keys.Return | e.KeyCode == Keys.Down | e.KeyCode == Keys.Up))
 				{
 					string searchString = tickerBox.Text;
-					if (((object)sender == (object)XBRLtagBox))
+					if ((sender == XBRLtagBox))
 					{
 						searchString = XBRLtagBox.Text;
 					}
@@ -1531,7 +1531,7 @@ namespace SyneDex
 					{
 						string[] suggestions;
 						var mylist = new AutoCompleteStringCollection();
-						if (((object)sender == (object)tickerBox))
+						if ((sender == tickerBox))
 						{
 							suggestions = GetTickerAutoComplete(Strings.Left(Strings.LTrim(searchString), Strings.Len(Strings.LTrim(searchString))));
 							if (suggestions == null)
@@ -1554,7 +1554,7 @@ namespace SyneDex
 
 							}
 						}
-						else if (((object)sender == (object)XBRLtagBox))
+						else if ((sender == XBRLtagBox))
 						{
 							suggestions = GetXBRLTAGAutoComplete(Strings.Left(Strings.LTrim(searchString), 2));
 							mylist.AddRange(suggestions);
@@ -1912,7 +1912,7 @@ namespace SyneDex
 							//the best fitting sizes.
 							using (Graphics g = _listBox.CreateGraphics())
 							{
-								for (int i = 0, loopTo = _listBox.Items.Count - 1; i <= loopTo; i++)
+								for (int i = 0; i < _listBox.Items.Count; i++)
 								{
 									//Change the height.
 									_listBox.Height += _listBox.GetItemHeight(i);

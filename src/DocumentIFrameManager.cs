@@ -47,7 +47,6 @@ namespace SyneDex
                 if (TryGetSiteLink(name, out siteUri))
                     Process.Start(new ProcessStartInfo(siteUri.AbsoluteUri));
 
-                string className = cel.GetAttribute("classname");
                 var okToClick = TraceMetricControl.findClass(cel, "oktoclickinexcel");
                 if (okToClick != null)
                 {
@@ -63,11 +62,11 @@ namespace SyneDex
                     string extFactID = celfound.GetAttribute("data-cbextfactid");
                     if (factID.Length > 0)
                     {
-                        this.formulaInserter.InsertFormulaForFact((int)Conversions.ToInteger(factID), false, false);
+                        this.formulaInserter.InsertFormulaForFact(Conversions.ToInteger(factID), false, false);
                     }
                     else if (extFactID.Length > 0)
                     {
-                        this.formulaInserter.InsertFormulaForFact((int)Conversions.ToInteger(extFactID), true, false);
+                        this.formulaInserter.InsertFormulaForFact(Conversions.ToInteger(extFactID), true, false);
                     }
                 }
                 else
@@ -79,11 +78,11 @@ namespace SyneDex
                             if (!(tableData.accessionID.HasValue & tableData.networkID.HasValue))
                                 ExcelStatusBar.DisplayMessage("Did not find accession or network ID for table");
                             else
-                                this.formulaInserter.GetTableExtract(tableData.tableHTML, tableData.isNonXBRL, (int)Conversions.ToInteger((object)tableData.accessionID), (int)Conversions.ToInteger((object)tableData.networkID), false);
+                                this.formulaInserter.GetTableExtract(tableData.tableHTML, tableData.isNonXBRL, Conversions.ToInteger(tableData.accessionID), Conversions.ToInteger(tableData.networkID), false);
                     }
                 }
 
-                if (!Information.IsNothing((object)e))
+                if (!Information.IsNothing(e))
                     e.ReturnValue = false;
                 return false;
             }

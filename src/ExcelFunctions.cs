@@ -414,7 +414,7 @@ namespace SyneDex
             }
             finally
             {
-                if (iexCloudClient != null) ((IDisposable)iexCloudClient).Dispose();
+                if (iexCloudClient != null) iexCloudClient.Dispose();
             }
         }
 
@@ -423,8 +423,6 @@ namespace SyneDex
         {
             try
             {
-                var DebugMode = APICredentials.DebugMode;
-
                 var batchItem = new QueueItem(functionType, metric, companyIdentifier, year, period, factID)
                 {
                     StatementType = statementType,
@@ -439,8 +437,7 @@ namespace SyneDex
                     return value.ValueForCell;
                 }
                 List<object> parameters = new List<object>() { metric, companyIdentifier, year, period, factID, statementType };
-                object result;
-                result = ExcelAsyncUtil.Observe(functionType.ToString(), parameters.ToArray(), () => SyneDex.GetDataFromServer.AddToQueue(batchItem).ToExcelObservable());
+                object result = ExcelAsyncUtil.Observe(functionType.ToString(), parameters.ToArray(), () => SyneDex.GetDataFromServer.AddToQueue(batchItem).ToExcelObservable());
                 if (result is APIObject o)
                 {
                     return o.ValueForCell;

@@ -91,7 +91,7 @@ namespace SyneDex
             {
                 if (app.ActiveCell.Column > 1)
                 {
-                    dynamic sheet = (Excel.Worksheet)app.ActiveSheet;
+                    dynamic sheet = app.ActiveSheet;
 
                     var labelCell = sheet.Cells[app.ActiveCell.Row, app.ActiveCell.Column - 1];
                     if (labelCell.Value == null)
@@ -108,7 +108,7 @@ namespace SyneDex
             {
                 if (app.ActiveCell.Row > 1)
                 {
-                    dynamic sheet = (Excel.Worksheet)app.ActiveSheet;
+                    dynamic sheet = app.ActiveSheet;
 
                     var columnHeader = sheet.Cells[app.ActiveCell.Row - 1, app.ActiveCell.Column];
                     if (columnHeader.Value == null)
@@ -258,7 +258,6 @@ namespace SyneDex
             {
                 return;
             }
-            Excel.Application app = ExcelDnaUtil.Application;
             using (new ScreenUpdatingOff())
             {
                 try

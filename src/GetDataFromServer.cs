@@ -138,7 +138,7 @@ namespace SyneDex
                 );
                 if (results != null && results.Count() == functionGroup.Count())
                 {
-                    for (int i = 0, loopTo = functionGroup.Count() - 1; i <= loopTo; i++)
+                    for (int i = 0; i < functionGroup.Count(); i++)
                     {
                         var batchObject = functionGroup.ElementAtOrDefault(i);
                         APIObject APIData = results.ElementAtOrDefault(i);

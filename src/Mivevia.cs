@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Web;
 using ExcelDna.Registration;
 using SyneDex;
-using ExcelDna.Integration;
 using System.Runtime.Serialization;
 using Newtonsoft.Json.Linq;
 using System;

@@ -48,7 +48,7 @@ namespace SyneDex
             // 
             // box
             // 
-            this._box.Anchor = (AnchorStyles)(AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+            this._box.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             this._box.Location = new Point(3, 0);
             this._box.MinimumSize = new Size(20, 20);
             this._box.Name = "box";

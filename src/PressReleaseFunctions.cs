@@ -92,7 +92,7 @@ namespace SyneDex
                                     if (fact != null)
                                     {
                                         if (row.cell != null)
-                                            row.cell.Offset[0, -i].Formula = "=MiveviaNonXBRLFactID(" + Conversions.ToInteger(fact.fact_id) + ", \"" + Conversions.ToString(fact.extract_tag) + "\")";
+                                            row.cell.Offset[0, -i].Formula = "=MiveviaNonXBRLFactID(" + fact.fact_id + ", \"" + fact.extract_tag + "\")";
                                     }
                                     if (row.cell != null)
                                         row.cell.Offset[0, -i].ColumnWidth = row.cell.ColumnWidth;
@@ -119,7 +119,7 @@ namespace SyneDex
                                     if (fact != null)
                                     {
                                         if (row.cell != null)
-                                            row.cell.Offset[0, i].Formula = "=MiveviaNonXBRLFactID(" + Conversions.ToInteger(fact.fact_id) + ", \"" + Conversions.ToString(fact.extract_tag) + "\")";
+                                            row.cell.Offset[0, i].Formula = "=MiveviaNonXBRLFactID(" + fact.fact_id + ", \"" + fact.extract_tag + "\")";
                                     }
                                     if (row.cell != null)
                                         row.cell.Offset[0, i].ColumnWidth = row.cell.ColumnWidth;

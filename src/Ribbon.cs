@@ -182,9 +182,9 @@ namespace SyneDex
                     }
 
                     short? oyear = null;
-                    if ((Strings.Len(year) > 0) & Information.IsNumeric((object) year))
+                    if ((Strings.Len(year) > 0) & Information.IsNumeric(year))
                     {
-                        oyear = new short?(Conversions.ToShort(year));
+                        oyear = Conversions.ToShort(year);
                     }
                     var qi = new QueueItem(CBfunctionType.NonXBRLFactID, item, cid, oyear, period, functionArgsFound)
                              {cell = cell};
@@ -242,9 +242,9 @@ namespace SyneDex
                     }
 
                     short? oyear = null;
-                    if ((Strings.Len(year) > 0) & Information.IsNumeric((object) year))
+                    if ((Strings.Len(year) > 0) & Information.IsNumeric(year))
                     {
-                        oyear = new short?(Conversions.ToShort(year));
+                        oyear = Conversions.ToShort(year);
                     }
 
                     trace_inputs.Add(new QueueItem(CBfunctionType.NonXBRLFactID, item, cid, oyear, period, functionArgsFound));
@@ -312,7 +312,7 @@ namespace SyneDex
             }
             else
             {
-                url = TraceUrl(item, cid, (int) Conversions.ToInteger(year), periodstr, useFiscalPeriod,
+                url = TraceUrl(item, cid, Conversions.ToInteger(year), periodstr, useFiscalPeriod,
                     functionArgsFound, asOriginallyReported) + "&showLinks=true";
             }
 
@@ -435,7 +435,6 @@ namespace SyneDex
                 return;
             }
 
-            var url = new ProcessStartInfo(filingLink);
 
 
             // open the browser:
@@ -510,7 +509,6 @@ namespace SyneDex
 
         public bool isCBFormulaOrFactCell(IRibbonControl ctl)
         {
-            var app = ExcelDnaUtil.Application;
             var cell = ((Window) ctl.Context).ActiveCell;
 
 

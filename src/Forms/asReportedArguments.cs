@@ -47,7 +47,7 @@ namespace SyneDex
             }
             else
             {
-                string cikOrTicker = BuildFormulaControl.ProcessTicker(Conversions.ToString(TickerBox.Text));
+                string cikOrTicker = BuildFormulaControl.ProcessTicker(TickerBox.Text);
                 if (string.IsNullOrEmpty(cikOrTicker))
                 {
                     return;
