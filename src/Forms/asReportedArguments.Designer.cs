@@ -491,9 +491,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _statementType;
                 _statementType = value;
-                _ = _statementType;
             }
         }
 
@@ -562,9 +560,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _NumOfPeriods;
                 _NumOfPeriods = value;
-                _ = _NumOfPeriods;
             }
         }
 
@@ -581,9 +577,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _CompanyGroupBox;
                 _CompanyGroupBox = value;
-                _ = _CompanyGroupBox;
             }
         }
 
@@ -600,9 +594,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _expandToSICGroup;
                 _expandToSICGroup = value;
-                _ = _expandToSICGroup;
             }
         }
 
@@ -619,9 +611,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _myPeerGroups;
                 _myPeerGroups = value;
-                _ = _myPeerGroups;
             }
         }
 
@@ -638,9 +628,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _Label3;
                 _Label3 = value;
-                _ = _Label3;
             }
         }
 
@@ -657,9 +645,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _Label1;
                 _Label1 = value;
-                _ = _Label1;
             }
         }
 
@@ -702,9 +688,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _StatementTypeSelect;
                 _StatementTypeSelect = value;
-                _ = _StatementTypeSelect;
             }
         }
 
@@ -744,9 +728,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _PeriodTypeGroupBox;
                 _PeriodTypeGroupBox = value;
-                _ = _PeriodTypeGroupBox;
             }
         }
 
@@ -763,9 +745,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _PointInTime;
                 _PointInTime = value;
-                _ = _PointInTime;
             }
         }
 
@@ -782,9 +762,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _PITOn;
                 _PITOn = value;
-                _ = _PITOn;
             }
         }
 
@@ -801,9 +779,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _PITOff;
                 _PITOff = value;
-                _ = _PITOff;
             }
         }
 
@@ -820,9 +796,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _PITToolTip;
                 _PITToolTip = value;
-                _ = _PITToolTip;
             }
         }
 
@@ -839,9 +813,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _AllPeriods;
                 _AllPeriods = value;
-                _ = _AllPeriods;
             }
         }
 
@@ -858,9 +830,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _DefaultPeriods;
                 _DefaultPeriods = value;
-                _ = _DefaultPeriods;
             }
         }
 
@@ -877,9 +847,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _descendingDates;
                 _descendingDates = value;
-                _ = _descendingDates;
             }
         }
 
@@ -896,9 +864,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _AscendingDates;
                 _AscendingDates = value;
-                _ = _AscendingDates;
             }
         }
 
@@ -915,9 +881,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _DateOrder;
                 _DateOrder = value;
-                _ = _DateOrder;
             }
         }
 
@@ -934,9 +898,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _annual;
                 _annual = value;
-                _ = _annual;
             }
         }
 
@@ -953,9 +915,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _quarterly;
                 _quarterly = value;
-                _ = _quarterly;
             }
         }
 
@@ -972,9 +932,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _TruncateBox;
                 _TruncateBox = value;
-                _ = _TruncateBox;
             }
         }
 
@@ -991,9 +949,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _TruncateMillions;
                 _TruncateMillions = value;
-                _ = _TruncateMillions;
             }
         }
 
@@ -1010,9 +966,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _TruncateThousands;
                 _TruncateThousands = value;
-                _ = _TruncateThousands;
             }
         }
 
@@ -1029,9 +983,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _None;
                 _None = value;
-                _ = _None;
             }
         }
 
@@ -1048,9 +1000,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _Cumulative;
                 _Cumulative = value;
-                _ = _Cumulative;
             }
         }
 
@@ -1067,9 +1017,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _Combined;
                 _Combined = value;
-                _ = _Combined;
             }
         }
 
@@ -1086,9 +1034,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _GroupBox1;
                 _GroupBox1 = value;
-                _ = _GroupBox1;
             }
         }
 
@@ -1105,9 +1051,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _InsertFormulasOn;
                 _InsertFormulasOn = value;
-                _ = _InsertFormulasOn;
             }
         }
 
@@ -1124,9 +1068,7 @@ namespace SyneDex
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                _ = _InsertFormulasOff;
                 _InsertFormulasOff = value;
-                _ = _InsertFormulasOff;
             }
         }
     }
