@@ -419,7 +419,7 @@ namespace SyneDex
         }
 
         static object GetData(CBfunctionType functionType, string metric = null, string companyIdentifier = null,
-            short? year = null, string period = null, int? factID = null, StatementTypes? statementType = null, int batchSize = 500)
+            short? year = null, string period = null, int? factID = null, StatementTypes? statementType = null, int batchSize = GetDataFromServer.MaxBatchSize)
         {
             try
             {

@@ -18,7 +18,7 @@ namespace SyneDex
 {
     static class GetDataFromServer
     {
-        const int MaxBatchSize = 500;
+        internal const int MaxBatchSize = 500;
         const int QueueWaitTime = 250;
         static readonly BlockingCollection<QueueItem> queue = new BlockingCollection<QueueItem>(10000000);
         private static readonly Mutex modifyConsumerRunning = new Mutex();

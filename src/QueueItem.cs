@@ -46,7 +46,7 @@ namespace SyneDex
 
 		internal Range cell;
 
-		public int BatchSize { get; set; } = 500;
+		public int BatchSize { get; set; } = GetDataFromServer.MaxBatchSize;
 
 		public readonly TaskCompletionSource<APIObject> TaskCompletionSource = new TaskCompletionSource<APIObject>("#Loading");
 
